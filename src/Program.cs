@@ -66,7 +66,7 @@ namespace TalreTix
                 comPort.Items.Clear();
                 comPort.Items.Add("Automatycznie — najpierw USB");
                 if (brand == "ELZAB") comPort.Items.AddRange(Connector.ElzabPorts());
-                else if (brand == "NOVITUS") comPort.Items.AddRange(Connector.NovitusPorts());
+                else if (brand == "NOVITUS") comPort.Items.AddRange(Connector.ElzabPorts());
                 comPort.SelectedIndex = old != null && comPort.Items.Contains(old) ? comPort.Items.IndexOf(old) : 0;
             };
             com.Controls.Add(comPort);
