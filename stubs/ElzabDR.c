@@ -104,12 +104,11 @@ int CommunicationInit(int port, int speed, int timeout)
 static int request(const char *line, char *text)
 {
     char buffer[1024];
-    size_t n = 0;
+    size_t n;
     int code;
     char *rest;
     if (device < 0) return ERR_NO_CONNECTION;
     n = (size_t)snprintf(buffer, sizeof buffer, "%s\n", line);
-    if (n >= sizeof buffer) n = sizeof buffer - 1;
     if ((is_socket ? send(device, buffer, n, MSG_NOSIGNAL) : write(device, buffer, n)) != (ssize_t)n) return ERR_NO_CONNECTION;
     for (n = 0; n < 255; )
     {

@@ -75,7 +75,7 @@ namespace StandInPrinter
                 string[] fields = length > 0 && raw[length] == '#' && Crc(raw, length) == Encoding.ASCII.GetString(raw, length + 1, 4).ToUpperInvariant()
                     ? Cp1250.GetString(raw, 0, length).Split('\t') : new[] { "ERR" };
                 string reply = fields[0] + "\t";
-                if (fields[0] == "sid") reply += "nm" + "POSNET " + Model + "\tvr" + Version + "\t";
+                if (fields[0] == "sid") reply += "nmPOSNET " + Model + "\tvr" + Version + "\t";
                 else if (fields[0] == "sprn") reply += "pr0\t";
                 else if (fields[0] == "formstart") form = true;
                 else if (fields[0] == "formformattedline" && form)
