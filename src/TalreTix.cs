@@ -39,9 +39,10 @@ namespace TalreTix
             PictureBox logo = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 0, 20, 0) };
             // The logo must be an embedded resource named exactly "logo.jpg". If the resource is
             // missing, the stream is null and the Bitmap constructor throws during window
-            // construction.
+            // construction. The picture is copied so that it no longer needs the stream once closed.
             using (System.IO.Stream s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.jpg"))
-                logo.Image = new Bitmap(s);
+            using (Bitmap loaded = new Bitmap(s))
+                logo.Image = new Bitmap(loaded);
             header.Controls.Add(logo, 0, 0);
             header.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "Przykładowy Serwis\nUrządzeń Sklepowych\n\nTESTER POŁĄCZEŃ DRUKAREK", ForeColor = Theme.Navy, Font = new Font("Segoe UI", 16, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 1, 0);
             header.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "ul. Przykładowa 1 lok. 1 · 00-001 Miasto\n00 000 00 00 · 500 000 001 · 500 000 002\nSerwis: 500 000 003 · serwis@firma.example\nbiuro@firma.example · kontakt@firma.example\nwww.firma.example", ForeColor = Theme.Navy, Font = new Font("Segoe UI", 10), TextAlign = ContentAlignment.MiddleLeft }, 2, 0);
@@ -59,7 +60,7 @@ namespace TalreTix
         {
             Button card = Theme.Button("", color);
             card.Dock = DockStyle.Fill;
-            card.Margin = column == 0 ? new Padding(0, 0, 2, 0) : new Padding(2, 0, 0, 0);
+            card.Margin = column == 0 ? new Padding(0, 0, 2, 0) : column == 1 ? new Padding(2, 0, 2, 0) : new Padding(2, 0, 0, 0);
             card.FlatAppearance.BorderSize = 0;
             card.Text = brand + "\n\nDrukarki fiskalne\n\n" + subtitle + "\n\nKliknij, aby przetestować\npołączenie  →";
             card.Font = new Font("Segoe UI", 17, FontStyle.Bold);
