@@ -60,7 +60,7 @@ namespace TalreTix
         {
             Button card = Theme.Button("", color);
             card.Dock = DockStyle.Fill;
-            card.Margin = column == 0 ? new Padding(0, 0, 2, 0) : column == 1 ? new Padding(2, 0, 2, 0) : new Padding(2, 0, 0, 0);
+            card.Margin = new Padding(column == 0 ? 0 : 2, 0, column == 2 ? 0 : 2, 0);
             card.FlatAppearance.BorderSize = 0;
             card.Text = brand + "\n\nDrukarki fiskalne\n\n" + subtitle + "\n\nKliknij, aby przetestować\npołączenie  →";
             card.Font = new Font("Segoe UI", 17, FontStyle.Bold);
