@@ -112,17 +112,17 @@ namespace TalreTix
                 {
                     // Serial settings are fixed at 8N1 with no handshake, and only the speed
                     // varies between attempts.
-                    SerialPort port_ = new SerialPort("COM" + port, speed, Parity.None, 8, StopBits.One);
+                    SerialPort serial = new SerialPort("COM" + port, speed, Parity.None, 8, StopBits.One);
                     try
                     {
-                        port_.ReadTimeout = 800; port_.WriteTimeout = 800; port_.Handshake = Handshake.None;
+                        serial.ReadTimeout = 800; serial.WriteTimeout = 800; serial.Handshake = Handshake.None;
                         // Stale bytes are dropped right after opening, so a leftover reply is not
                         // read as the answer to the first command.
-                        port_.Open(); port_.DiscardInBuffer();
-                        Stream s = new SerialTransport(port_);
-                        p = brand == "NOVITUS" ? (IPrinter)new NovitusPrinter(s, port_) : new PosnetPrinter(s, port_);
+                        serial.Open(); serial.DiscardInBuffer();
+                        Stream s = new SerialTransport(serial);
+                        p = brand == "NOVITUS" ? (IPrinter)new NovitusPrinter(s, serial) : new PosnetPrinter(s, serial);
                     }
-                    catch { port_.Dispose(); throw; }
+                    catch { serial.Dispose(); throw; }
                 }
                 string model = p.Identify();
                 token.ThrowIfCancellationRequested();
