@@ -48,7 +48,7 @@ namespace TalreTix
         /// are USB. If the registry cannot be read, the ports are still returned, just without USB
         /// priority.
         /// </summary>
-        internal static string[] ElzabPorts()
+        internal static string[] UsbFirstPorts()
         {
             HashSet<string> usbPorts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
@@ -142,7 +142,7 @@ namespace TalreTix
         {
             string[] ports;
             if (!string.IsNullOrEmpty(selectedPort)) ports = new[] { selectedPort };
-            else if (brand == "ELZAB" || brand == "NOVITUS") ports = ElzabPorts();
+            else if (brand == "ELZAB" || brand == "NOVITUS") ports = UsbFirstPorts();
             else
             {
                 ports = SerialPort.GetPortNames();

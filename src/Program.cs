@@ -65,8 +65,7 @@ namespace TalreTix
                 string old = comPort.SelectedIndex > 0 ? comPort.SelectedItem as string : null;
                 comPort.Items.Clear();
                 comPort.Items.Add("Automatycznie — najpierw USB");
-                if (brand == "ELZAB") comPort.Items.AddRange(Connector.ElzabPorts());
-                else if (brand == "NOVITUS") comPort.Items.AddRange(Connector.ElzabPorts());
+                if (brand == "ELZAB" || brand == "NOVITUS") comPort.Items.AddRange(Connector.UsbFirstPorts());
                 comPort.SelectedIndex = old != null && comPort.Items.Contains(old) ? comPort.Items.IndexOf(old) : 0;
             };
             com.Controls.Add(comPort);
