@@ -319,17 +319,17 @@ namespace TalreTix
                 }
                 finally { listener.Stop(); }
 
-                var fragmentList = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                fragmentList.Start();
-                port = ((System.Net.IPEndPoint)fragmentList.LocalEndpoint).Port;
+                var serviceListener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                serviceListener.Start();
+                port = ((System.Net.IPEndPoint)serviceListener.LocalEndpoint).Port;
                 printing = Task.Run(() =>
                 {
-                    using (var fragmentClient = fragmentList.AcceptTcpClient())
+                    using (var serviceClient = serviceListener.AcceptTcpClient())
                     {
-                        var stream = fragmentClient.GetStream();
+                        var stream = serviceClient.GetStream();
                         Expect(stream, "sid\t");
-                        byte[] frame = Encoding.ASCII.GetBytes("OK\n");
-                        stream.Write(frame, 0, frame.Length);
+                        byte[] text = Encoding.ASCII.GetBytes("OK\n");
+                        stream.Write(text, 0, text.Length);
                     }
                 });
                 try
@@ -339,16 +339,16 @@ namespace TalreTix
                     Reject(() => Connector.Open("POSNET", "127.0.0.1", port, 0, true, CancellationToken.None), "TCP open without printer response rejected");
                     printing.Wait();
                 }
-                finally { fragmentList.Stop(); }
+                finally { serviceListener.Stop(); }
 
-                var invalidList = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                invalidList.Start();
-                port = ((System.Net.IPEndPoint)invalidList.LocalEndpoint).Port;
+                var errorListener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                errorListener.Start();
+                port = ((System.Net.IPEndPoint)errorListener.LocalEndpoint).Port;
                 printing = Task.Run(() =>
                 {
-                    using (var invalidClient = invalidList.AcceptTcpClient())
+                    using (var errorClient = errorListener.AcceptTcpClient())
                     {
-                        var stream = invalidClient.GetStream();
+                        var stream = errorClient.GetStream();
                         Expect(stream, "sid\t");
                         Reply(stream, "sid\t?1000");
                     }
@@ -358,7 +358,7 @@ namespace TalreTix
                     Reject(() => Connector.Open("POSNET", "127.0.0.1", port, 0, true, CancellationToken.None), "device error rejected");
                     printing.Wait();
                 }
-                finally { invalidList.Stop(); }
+                finally { errorListener.Stop(); }
 
                 var cancelled = new CancellationTokenSource();
                 cancelled.Cancel();
