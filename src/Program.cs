@@ -155,7 +155,7 @@ namespace TalreTix
                 // gets no logger.
                 connection = await Task.Run(()=>tcp
                     ? Connector.Open(brand,address,tcpPort,0,true,cancellation.Token)
-                    : Connector.Scan(brand,selectedPort,new Action<string>(Log),cancellation.Token));
+                    : Connector.Scan(brand,selectedPort,Log,cancellation.Token));
                 status.Text = "Połączono: " + connection.Model;
                 Log("Potwierdzona odpowiedź: " + connection.Model + " / " + connection.Address);
                 using (PrintWindow w=new PrintWindow(connection)) w.ShowDialog(this);
@@ -191,8 +191,7 @@ namespace TalreTix
             MaximizeBox=false; MinimizeBox=false;
             Font = new Font("Segoe UI",11);
             BackColor = Color.White;
-            var title = new Label {Text="Połączono z drukarką",Font=new Font("Segoe UI",20,FontStyle.Bold),ForeColor=Theme.Green,Location=new Point(26,22),Size=new Size(470,42)};
-            Controls.Add(title);
+            Controls.Add(new Label {Text="Połączono z drukarką",Font=new Font("Segoe UI",20,FontStyle.Bold),ForeColor=Theme.Green,Location=new Point(26,22),Size=new Size(470,42)});
             Controls.Add(new Label {Text=connection.Model + "\n" + connection.Address,Location=new Point(28,76),Size=new Size(465,60)});
             Controls.Add(new Label {Text=connection.Printer is NovitusPrinter ? "NOVITUS: odczyt modelu i wersji.\nTest nie wykonuje wydruku." : "Tekst wydruku niefiskalnego:\nTEST DRUKARKI",Location=new Point(28,148),Size=new Size(460,58)});
             // For NOVITUS only the model and version are read. The print button stays disabled and
